@@ -1,0 +1,15 @@
+namespace MelriNo.DataTransfer
+{
+    public class ApiResult
+    {
+        public bool IsSuccess { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+
+    public class ApiResult<T>
+    {
+        public bool IsSuccess { get; set; }
+        public T Data { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+}

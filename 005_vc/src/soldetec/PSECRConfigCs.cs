@@ -1,0 +1,111 @@
+using System;
+using dalsalin;
+
+namespace soldetec
+{
+    public partial class PSECRConfigCs : IDisposable
+    {
+        /// <summary>
+        /// Null makes every getter return 0 or null.
+        /// </summary>
+        unsafe PSECRConfig* config;
+
+
+        /// <summary>
+        /// Defaults to 115200 baud, 8 data bits, parity "N" and 1 stop bit, for example a COM port
+        /// with 8N1 framing.
+        /// </summary>
+        public PSECRConfigCs(int uuid, string comName)
+            : this(uuid, comName, 115200, 8, "N", 1)
+        {
+        }
+
+        unsafe public int getUuid() {
+            if (0 != (long)config)
+                return config->getUuid();
+            return 0;
+        }
+
+        /// <summary>
+        /// Unlike the response getters, this does not check the returned char pointer for null
+        /// before building the string.
+        /// </summary>
+        unsafe public String getComName()
+        {
+            if (0 != (long)config)
+                return new string(config->getComName());
+            return null;
+        }
+
+        unsafe public int getDataBits()
+        {
+            if (0 != (long)config)
+                return config->getDataBits();
+            return 0;
+        }
+
+        unsafe public String getHost()
+        {
+            if (0 != (long)config)
+                return new string(config->getHost());
+            return null;
+        }
+
+        unsafe public int getMode() { 
+            if (0 != (long)config)
+                return config->getDataBits();
+            return 0;
+        }
+
+        unsafe public String getParity()
+        {
+            if (0 != (long)config)
+                return new string(config->getParity());
+            return null;
+        }
+
+        unsafe public int getPort()
+        {
+            if (0 != (long)config)
+                return config->getPort();
+            return 0;
+        }
+
+        unsafe public int getSpeed()
+        {
+            if (0 != (long)config)
+                return config->getSpeed();
+            return 0;
+        }
+
+        unsafe public int getStopBits()
+        {
+            if (0 != (long)config)
+                return config->getStopBits();
+            return 0;
+        }
+
+        /// <summary>
+        /// Raw pointer, valid until Dispose releases the config.
+        /// </summary>
+        unsafe internal PSECRConfig* getConfig() 
+        {
+            return config;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Release runs only on explicit Dispose; there is no finalizer.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+                release();
+        }
+    }
+}
