@@ -6,10 +6,11 @@ namespace HardwareAccess.Services
     public enum MotorDestinations
     {
         /// <summary>
-        /// Numbering starts at 1, so a default of zero is not a valid destination.
+        /// Zero is the stop command, not a mark: the motor stops where it is. The marks start at 1.
         /// </summary>
-        START = 1,
-        END = 2,
-        MIDDLE = 3
+        StopMotor = 0,
+        MarkOne = 1,
+        MarkTwo = 2,
+        MarkThree = 3
     }
 }

@@ -144,6 +144,44 @@ namespace soldetec
                 this.tlvContainer->add1(tag, (sbyte)value);
         }
 
+        /// <summary>
+        /// Text such as the operation names of EcrConstantsCs; a null value adds nothing.
+        /// </summary>
+        public unsafe void add(UInt16 tag, String value)
+        {
+            if (0 != (long)this.tlvContainer && null != value)
+            {
+                sbyte* text = Native.copy(value);
+                this.tlvContainer->add1(tag, text);
+                Native.deleteArray(text);
+            }
+        }
+
+        /// <summary>
+        /// The tag's number; defaultValue when the tag is absent or does not hold a number.
+        /// </summary>
+        public unsafe Int64 getLong(UInt16 tag, Int64 defaultValue = 0)
+        {
+            if (0 != (long)this.tlvContainer)
+                return this.tlvContainer->getLong(tag, defaultValue);
+            return defaultValue;
+        }
+
+        /// <summary>
+        /// The tag's value as text, numbers included; null when the tag is absent.
+        /// </summary>
+        public unsafe String getString(UInt16 tag)
+        {
+            if (0 != (long)this.tlvContainer)
+            {
+                sbyte* f = this.tlvContainer->getString(tag);
+                if (null != f)
+                    return new string(f);
+            }
+
+            return null;
+        }
+
         public unsafe void clear()
         {
             if (0 != (long)this.tlvContainer)
