@@ -248,8 +248,9 @@ namespace MelviTec
             await Task.Delay(100);
 
             // Must run before the motor commands below; SendMotorWithDelay refuses to run until
-            // _isBoardInitialized is set at the end.
+            // _isBoardInitialized is set, so it is set once the board is initialised.
             _microController.InitBoard();
+            _isBoardInitialized = true;
 
             // Set initial states
             _microController.SendMotorTo(1, MotorDestinations.MarkOne);
@@ -267,10 +268,6 @@ namespace MelviTec
 
             await SendMotorWithDelay(4, MotorDestinations.MarkOne);
             await Task.Delay(500);
-
-            // Set last, so an exception during start-up leaves every mechanical operation
-            // disabled.
-            _isBoardInitialized = true;
         }
 
         public Task OpenDepositDoor(CancellationToken token)
@@ -592,9 +589,8 @@ namespace MelviTec
 
         public void StopProximityTimer()
         {
-            // Zero due time with zero period fires the callback once more right away instead of
-            // only stopping it; Timeout.Infinite stops a timer.
-            _proximityTimer.Change(0, 0);
+            // Timeout.Infinite stops the timer without disposing it, so it can be restarted.
+            _proximityTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public int MeasureDocumentDepthMm()
