@@ -36,10 +36,10 @@ namespace MelviTec
         static MelviTecDevelopment()
         {
             var location = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            PrintPdfFilePath = Path.Combine(location, @"Content\Lorem_ipsum.pdf");
-            ScanDocFilePath = Path.Combine(location, @"Content\DocumentScan.jpg");
-            ScanCardFilePath = Path.Combine(location, @"Content\run.jpg");
-            ReadSignFilePath = Path.Combine(location, @"Content\SampleSignature.png");
+            PrintPdfFilePath = Path.Combine(location, "Content", "Lorem_ipsum.pdf");
+            ScanDocFilePath = Path.Combine(location, "Content", "DocumentScan.jpg");
+            ScanCardFilePath = Path.Combine(location, "Content", "run.jpg");
+            ReadSignFilePath = Path.Combine(location, "Content", "SampleSignature.png");
         }
         public MelviTecDevelopment(ILogger<MelviTecDevelopment> logger, ILogger<PosPaymentService> posLogger)
         {

@@ -545,8 +545,9 @@ namespace MelviTec
             Exception exception = null;
             var printStatus = "";
 
-            // Printing runs on its own STA thread because the print APIs used here need a
-            // single-threaded apartment; Join keeps the call synchronous.
+            // Printing runs on its own thread, an STA one where the platform has apartments (Windows'
+            // print APIs need one; elsewhere TrySetApartmentState declines); Join keeps the call
+            // synchronous.
             var thread = new Thread(() =>
             {
                 try
@@ -564,7 +565,7 @@ namespace MelviTec
                 }
             });
 
-            thread.SetApartmentState(ApartmentState.STA);
+            thread.TrySetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             thread.Join();
