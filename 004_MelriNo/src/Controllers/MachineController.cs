@@ -371,7 +371,7 @@ namespace MelriNo.Controllers
           ErrorMessage = "Operation has been canceled."
         };
       }
-      catch (Exception ex) when (ex is HardwareAccessException || ex is SoftwareOperationException)
+      catch (Exception ex) when (ex is HardwareAccessException || ex is HardwareOperationException || ex is SoftwareOperationException)
       {
         // exception.Message was used to show user friendly message
         _logger.LogError(ex, "Failed to {0}.", memberName);
@@ -422,7 +422,7 @@ namespace MelriNo.Controllers
           ErrorMessage = "Operation has been canceled."
         };
       }
-      catch (Exception ex) when (ex is HardwareAccessException || ex is SoftwareOperationException)
+      catch (Exception ex) when (ex is HardwareAccessException || ex is HardwareOperationException || ex is SoftwareOperationException)
       {
         // exception.Message can be shown to user directly since it is a user friently message
         _logger.LogError(ex, "Failed to {0}.", memberName);

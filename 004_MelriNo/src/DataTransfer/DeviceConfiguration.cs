@@ -1,5 +1,3 @@
-using PosPaymentDialogMode = MelviTec.DataTransfer.PosPaymentDialogMode;
-
 namespace MelriNo.DataTransfer;
 
 public class DeviceConfiguration : MelviTec.DataTransfer.DeviceConfiguration

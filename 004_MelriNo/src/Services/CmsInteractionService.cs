@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static MelviTec.Forms.FormMain;
 using FillStatus = MelriNo.DataTransfer.Enum.FillStatus;
 
 namespace MelriNo.Services;
