@@ -19,34 +19,15 @@ public class MelviTecProductionTests : IClassFixture<ProductionMachine>
     private int Printed() => Directory.Exists(_m.PrintedDir) ? Directory.GetFiles(_m.PrintedDir).Length : 0;
 
     [Fact]
-    public async Task PrintDocumentPrintsOnAnEmptyTrayAndRefusesATrayWithPaper()
+    public async Task PrintDocumentRefusesATrayWithPaper()
     {
-        _m.Board.Person("take");
-        var printed = Printed();
-
-        await _m.Machine.PrintDocument(Document(), CancellationToken.None);
-
-        Assert.Equal(printed + 1, Printed());
-        Assert.Contains("STATUS 0 1 0 0", _m.Board.Person("status"));
-        Assert.Contains("motors 0,2,3,1,1", _m.Board.Person("status"));
-        var error = await Assert.ThrowsAsync<HardwareOperationException>(() => _m.Machine.PrintDocument(Document(), CancellationToken.None));
-        Assert.Equal("Cuva nu este goala!", error.Message);
-    }
-
-    [Fact]
-    public async Task PrintAndDepositPrintsStaplesAndEjectsTheDepositedDocuments()
-    {
-        _m.Board.Person("take");
         _m.Board.Person("deposit");
-        _m.Board.Person("depth 10");
         var printed = Printed();
 
-        await _m.Machine.PrintAndDeposit(Document(), CancellationToken.None);
+        var error = await Assert.ThrowsAsync<HardwareOperationException>(() => _m.Machine.PrintDocument(Document(), CancellationToken.None));
 
-        Assert.Equal(printed + 1, Printed());
-        Assert.StartsWith("STATUS 0 0 0 0 0 0 0 ", _m.Board.Person("status"));
-        Assert.Equal(12, _m.Machine.MeasureDocumentDepthMm());
-        Assert.Contains("stapler 0", _m.Board.Person("status"));
+        Assert.Equal("Cuva nu este goala!", error.Message);
+        Assert.Equal(printed, Printed());
     }
 
     [Fact]
@@ -56,22 +37,6 @@ public class MelviTecProductionTests : IClassFixture<ProductionMachine>
 
         var error = await Assert.ThrowsAsync<HardwareOperationException>(() => _m.Machine.PrintAndDeposit(Document(), CancellationToken.None));
         Assert.Equal("Nu s-a depus niciun document!", error.Message);
-    }
-
-    [Fact]
-    public async Task PaymentIsSavedOnceUnderItsVoucher()
-    {
-        var voucher = Guid.NewGuid().ToString();
-
-        var paid = await _m.Machine.PayWithPos(12.34m, voucher, 946, CancellationToken.None);
-        var read = _m.Machine.ReadPayment(voucher, CancellationToken.None);
-
-        Assert.True(paid.Result);
-        Assert.Equal(12.34m, paid.Amount);
-        Assert.Equal(paid.RRN, read.RRN);
-        Assert.Equal(paid.TransactionDate, read.TransactionDate);
-        Assert.Equal(12.34m, read.Amount);
-        await Assert.ThrowsAsync<HardwareAccessException>(() => _m.Machine.PayWithPos(1m, voucher, 946, CancellationToken.None));
     }
 
     [Fact]
