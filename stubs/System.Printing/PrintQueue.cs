@@ -95,11 +95,6 @@ public class PrintQueue
         _jobs.RemoveAll(j => j.JobStatus.HasFlag(PrintJobStatus.Completed));
     }
 
-    public IEnumerable<PrintSystemJobInfo> GetPrintJobInfoCollection()
-    {
-        var now = DateTime.UtcNow;
-        foreach (var job in _jobs)
-            job.Refresh(now);
-        return _jobs.ToList();
-    }
+    /// <summary>The jobs as of the last Refresh.</summary>
+    public IEnumerable<PrintSystemJobInfo> GetPrintJobInfoCollection() => _jobs.ToList();
 }

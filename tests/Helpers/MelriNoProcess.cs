@@ -40,8 +40,6 @@ public sealed class MelriNoProcess : IDisposable
         foreach (var setting in settings ?? new Dictionary<string, string>())
             start.Environment[setting.Key] = setting.Value;
         _process = Process.Start(start);
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
 

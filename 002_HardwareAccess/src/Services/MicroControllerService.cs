@@ -147,10 +147,10 @@ namespace HardwareAccess.Services
         private static MicroControllerStatus ParseStatus(string reply)
         {
             var parts = reply.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length != 10 || parts[0] != "STATUS" || !parts.Skip(1).All(p => int.TryParse(p, out _)))
+            var values = new int[9];
+            if (parts.Length != 10 || parts[0] != "STATUS" || !Enumerable.Range(0, 9).All(i => int.TryParse(parts[i + 1], out values[i])))
                 return null;
 
-            var values = parts.Skip(1).Select(int.Parse).ToArray();
             var status = new MicroControllerStatus { PageCounter = values[7], DepthSensorMm = values[8] };
             Array.Copy(values, 0, status.PaperSensors, 0, 4);
             Array.Copy(values, 4, status.PresenceSensors, 0, 3);
