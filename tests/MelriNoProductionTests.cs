@@ -46,6 +46,8 @@ public class MelriNoProductionTests : IClassFixture<ProductionService>
     [Fact]
     public async Task ScanIdentityCardReadsTheCard()
     {
+        var processedImage = Path.Combine(MelriNoProcess.OutputDir, "MyFile2.bmp");
+        File.Delete(processedImage);
         File.Copy(Path.Combine(Content, "run.jpg"), Path.Combine(_p.Feeder, "card.jpg"));
 
         var card = (await Json(S.Post("Machine/ScanIdentityCard"))).GetProperty("data").GetProperty("readInformation");
@@ -53,6 +55,7 @@ public class MelriNoProductionTests : IClassFixture<ProductionService>
         Assert.Equal("1850101401238", card.GetProperty("identityNumber").GetString());
         Assert.Equal("POPESCU", card.GetProperty("familyName").GetString());
         Assert.Equal("ANDREI", card.GetProperty("otherNames").GetString());
+        Assert.False(File.Exists(processedImage));
     }
 
     [Fact]
@@ -158,9 +161,13 @@ public class MelriNoProductionTests : IClassFixture<ProductionService>
     }
 
     [Fact]
-    public async Task DebugTestMethodEncryptsWithTheCmsKey()
+    public async Task DebugTestMethodEncryptsWithTheCmsKeyAndNeedsTheApiKey()
     {
         var encrypted = await (await S.Post("Debug/TestMethod?ipAddress=192.168.1.20")).Content.ReadAsStringAsync();
+        using var anonymous = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "Debug/TestMethod?ipAddress=192.168.1.20");
+        anonymous.Headers.Add("X-API-KEY", "wrong");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await S.Client.SendAsync(anonymous)).StatusCode);
 
         using var aes = Aes.Create();
         aes.Key = Encoding.UTF8.GetBytes("kiosk-cms-aes-key-for-local-test");

@@ -1,12 +1,14 @@
 using HardwareAccess.Domain.Enum;
 using HardwareAccess.Exceptions;
 using HardwareAccess.Utility;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using MelriNo.DataTransfer;
 using MelriNo.Services;
 
 namespace MelriNo.Controllers
 {
+    [Authorize]
     [ApiController]
     [Route("[controller]")]
     [ApiExplorerSettings(IgnoreApi = true)]

@@ -61,14 +61,14 @@ namespace MelriNo.Services
                                     cropRect,
                                     GraphicsUnit.Pixel);
 
-                        Bitmap sharpBitmap = ImageManipulation.Sharpen(bitmap, 1);
+                        using Bitmap sharpBitmap = ImageManipulation.Sharpen(bitmap, 1);
 
+                        // RemoveNoise works in place and returns the same bitmap.
                         Bitmap outputBitmap = ImageManipulation.RemoveNoise(sharpBitmap);
 
-                        outputBitmap.Save("./MyFile2.bmp");
                         LogMessageEvent?.Invoke(this, "ImageSize: " + outputBitmap.Size.ToString());
 
-                        Pix pix = BitmapToTesseractPix(outputBitmap);
+                        using Pix pix = BitmapToTesseractPix(outputBitmap);
 
                         using (Page page = engine.Process(pix, PageSegMode.SparseText))
                         {

@@ -89,7 +89,7 @@ namespace MelriNo.Services
 
         public static Bitmap Sharpen(Image image, double strength)
         {
-            using (var bitmap = image as Bitmap)
+            if (image is Bitmap bitmap)
             {
                 if (bitmap != null)
                 {
