@@ -49,6 +49,14 @@ public class MelviTecProductionTests : IClassFixture<ProductionMachine>
     }
 
     [Fact]
+    public async Task ReadSignatureStopsWhenCancelledBeforeTheSignerConfirms()
+    {
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _m.Machine.ReadSignature(cancel.Token));
+    }
+
+    [Fact]
     public async Task SecondOperationWhileOneRunsFails()
     {
         var running = _m.Machine.CloseDepositDoor(CancellationToken.None);

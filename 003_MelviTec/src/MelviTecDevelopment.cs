@@ -26,7 +26,7 @@ namespace MelviTec
 
         private readonly ILogger<MelviTecDevelopment> _logger;
         private readonly ILogger<PosPaymentService> _posLogger;
-        private readonly Random random = new Random();
+        private readonly Random random = Random.Shared;
         private readonly Mutex _operationLock = new Mutex();
         private readonly Timer _proximityTimer;
 

@@ -210,26 +210,30 @@ namespace MelviTec
             {
                 // The pad reports completion through an event, so a blocking wait bridges it into
                 // this async call.
-                var waitForSignature = new ManualResetEvent(false);
+                using var waitForSignature = new ManualResetEvent(false);
                 FileScan fileScan = null;
 
-                // A new handler is attached on every call and never removed, so earlier handlers
-                // also run on later signatures.
-                _signatureService.FinishSigningEvent += (sender, args) =>
+                // Attached for this call only and removed once it ends, signed or cancelled.
+                EventHandler<FinishSigningEventArgs> onFinishSigning = (sender, args) =>
                 {
                     fileScan = new FileScan { FileName = new FileInfo(args.FilePath).Name, Content = File.ReadAllBytes(args.FilePath) };
                     waitForSignature.Set();
                 };
+                _signatureService.FinishSigningEvent += onFinishSigning;
 
-                _signatureService.ActivatePadScreen();
-
-                await Task.Run(() =>
+                try
                 {
-                    // Waits without a timeout and ignores the token; the operation stays busy
-                    // until the pad raises FinishSigningEvent.
-                    return waitForSignature.WaitOne();
-                });
+                    _signatureService.ActivatePadScreen();
 
+                    await Task.Run(() =>
+                    {
+                        // Waits until the pad raises FinishSigningEvent or the token is cancelled.
+                        return WaitHandle.WaitAny(new[] { waitForSignature, token.WaitHandle });
+                    });
+                }
+                finally { _signatureService.FinishSigningEvent -= onFinishSigning; }
+
+                token.ThrowIfCancellationRequested();
                 return fileScan;
             });
         }
@@ -434,7 +438,7 @@ namespace MelviTec
         private async Task InternalPrintAndDeposit(Stream pdfContent, ILogger logger, CancellationToken token)
         {
             var status = _microController.QueryStatus();
-            logger.LogDebug($"Inainte de verificare foi depuse {status.PaperSensors[2]}");
+            logger.LogDebug($"Inainte de verificare foi depuse {status?.PaperSensors[2]}");
 
             // Sensor 2 must show deposited paper; otherwise the final else throws.
             if (status is not null && status.PaperSensors[2] != 0)
@@ -459,7 +463,7 @@ namespace MelviTec
                 for (int i = 0; i < 15; ++i)
                 {
                     var countCheckStatus = _microController.QueryStatus();
-                    if (status is not null && countCheckStatus.PageCounter > initialPageCounter)
+                    if (countCheckStatus is not null && countCheckStatus.PageCounter > initialPageCounter)
                     {
                         await Task.Delay(1000);
                         break;

@@ -36,8 +36,8 @@ namespace MelviTec.Services
             var working = jobs.Any();
             var count = 0;
 
-            // The count rises once per job in a printing, retained or None state, each after a
-            // one-second sleep, so with one job the wait is about 30 seconds.
+            // The count rises once per job that is neither done nor failed, each after a one-second
+            // sleep, so with one job the wait is about 30 seconds.
             while (working && count < 30)
             {
                 pq.Refresh();
@@ -93,6 +93,10 @@ namespace MelviTec.Services
                     else if ((job.JobStatus & PrintJobStatus.Blocked) == PrintJobStatus.Blocked)
                     {
                         return Blocked;
+                    }
+                    else
+                    {
+                        count++;
                     }
                 }
             }
