@@ -166,6 +166,7 @@ namespace soldetec
 
         public static bool checkPingTime(Pinger* pinger) => now() - pinger->lastPingTime <= pinger->pingTimeout;
         public static int getLastPingTime(Pinger* pinger) => pinger->lastPingTime;
+        public static void updateLastPingTime(Pinger* pinger, int time) => pinger->lastPingTime = time;
         public static void enablePing(Pinger* pinger, bool flag) => pinger->enabled = flag;
         public static bool getPingStatus(Pinger* pinger) => pinger->enabled;
         public static bool getIsConnectedAny(Pinger* pinger) => pinger->enabled && checkPingTime(pinger);

@@ -53,7 +53,7 @@ namespace soldetec
 
         unsafe public int getMode() { 
             if (0 != (long)config)
-                return config->getDataBits();
+                return config->getMode();
             return 0;
         }
 

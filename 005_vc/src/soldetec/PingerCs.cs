@@ -57,7 +57,7 @@ public unsafe partial class PingerCs : IDisposable
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
         {
-            soldetec.Module1.checkPingTime(m_pinger);
+            soldetec.Module1.updateLastPingTime(m_pinger, time);
         }
         {
             GC.KeepAlive(this);

@@ -111,6 +111,8 @@ namespace msclr.interop
                     if (disposable != null)
                         disposable.Dispose();
                 }
+                // Emptied so that a second Dispose frees nothing twice.
+                _clean_up_list.Clear();
             }
         }
     }
