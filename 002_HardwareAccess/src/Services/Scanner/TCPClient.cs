@@ -130,6 +130,7 @@ namespace HardwareAccess.Services.Scanner
                 catch (Exception e)
                 {
                     logger.LogDebug("Scanner connection error " + e.StackTrace + " " + e.Message);
+                    serverConnectionSocket?.Close();
                     ConnectErrorEvent?.Invoke(this, EventArgs.Empty);
                 }
             }
@@ -145,8 +146,8 @@ namespace HardwareAccess.Services.Scanner
             if (serverConnectionSocket != null && serverConnectionSocket.Connected)
             {
                 serverConnectionSocket.Shutdown(SocketShutdown.Both);
-                serverConnectionSocket.Close();
             }
+            serverConnectionSocket?.Close();
             // Once set, ConnectToServer does nothing, so this client cannot reconnect.
             shutDownClient = true;
             serverConnectionSocket = null;
@@ -203,6 +204,15 @@ namespace HardwareAccess.Services.Scanner
                 if(packetSize < 0) {
                     logger.LogDebug("Scanner packet with invalid size " + packetSize);
                     shutDown();
+                    return;
+                }
+                // An empty payload has no bytes to receive: it is delivered at once and the next
+                // header is read.
+                if(packetSize == 0 && serverConnectionSocket != null) {
+                    if(Packet.getMessageType(buffer.buffer[0]) != PacketType.Unknown)
+                        MessageReceivedEvent?.Invoke(this, new MessageReceivedEventArgs { MessageString = string.Empty });
+                    var headerBuffer = new Packet(Packet.HeaderSize);
+                    serverConnectionSocket.BeginReceive(headerBuffer.buffer, 0, Packet.HeaderSize, 0, ReadCallback, headerBuffer);
                     return;
                 }
                 if(serverConnectionSocket != null) {
