@@ -98,12 +98,13 @@ namespace InfoKioskIxridex2
             var wow64 = System.Environment.Is64BitOperatingSystem && !System.Environment.Is64BitProcess;
             var systemPath = wow64 ? "Sysnative" : "System32";
             var windir = System.Environment.ExpandEnvironmentVariables("%windir%");
-            Process.Start(new ProcessStartInfo()
+            using var process = Process.Start(new ProcessStartInfo()
             {
                 FileName = System.IO.Path.Combine(windir, systemPath, "cmd.exe"),
                 Arguments = "/c start osk.exe",
                 WindowStyle = ProcessWindowStyle.Hidden
-            }).WaitForExit();
+            });
+            process.WaitForExit();
         }
 
         #endregion
