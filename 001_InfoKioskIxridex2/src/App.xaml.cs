@@ -27,7 +27,7 @@ namespace InfoKioskIxridex2
             }
             
             var builder = new ConfigurationBuilder()
-                .AddJsonFile($"appsettings.json");
+                .AddJsonFile("appsettings.json");
 
             IConfiguration config = builder.Build();
 
