@@ -258,7 +258,7 @@ namespace MelviTec
 
             // Set initial states
             _microController.SendMotorTo(1, MotorDestinations.MarkOne);
-            await Task.Delay(2000);
+            await Task.Delay(DelayBetweenCommands);
 
             _microController.PowerMotor(0, 0);
             _microController.PowerMotor(1, 0);
