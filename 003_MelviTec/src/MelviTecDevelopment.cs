@@ -282,16 +282,16 @@ namespace MelviTec
         {
             _logger.LogInformation($"Executing {nameof(IMelviTec)}.{memberName} method.");
 
-            bool aquireLock = false;
+            bool hasLocked = false;
             // WaitOne(0) only tests the mutex without waiting, so a second caller fails at once
             // instead of queuing behind a ten-second simulated operation.
             try
             {
-                aquireLock = _operationLock.WaitOne(0);
+                hasLocked = _operationLock.WaitOne(0);
                 // The mutex is released again in the finally below, so it only guards the
                 // check-and-set of _isBusy; _isBusy is what keeps the device reserved for the
                 // whole awaited handler.
-                if (!aquireLock || _isBusy)
+                if (!hasLocked || _isBusy)
                     throw new HardwareOperationException("Another operation is already in progress.");
                 _isBusy = true;
             }
@@ -299,7 +299,7 @@ namespace MelviTec
             {
                 // A Mutex must be released on the thread that acquired it, which is why it is
                 // released here, before any await can resume on another thread.
-                if (aquireLock)
+                if (hasLocked)
                     _operationLock.ReleaseMutex();
             }
 
@@ -324,19 +324,19 @@ namespace MelviTec
         {
             _logger.LogInformation($"Executing {nameof(IMelviTec)}.{memberName} method.");
 
-            bool aquireLock = false;
+            bool hasLocked = false;
             // Same guard as the non-generic overload; kept in step so that both result-returning
             // and plain operations share one busy flag.
             try
             {
-                aquireLock = _operationLock.WaitOne(0);
-                if (!aquireLock || _isBusy)
+                hasLocked = _operationLock.WaitOne(0);
+                if (!hasLocked || _isBusy)
                     throw new HardwareOperationException("Another operation is already in progress.");
                 _isBusy = true;
             }
             finally
             {
-                if(aquireLock)
+                if(hasLocked)
                     _operationLock.ReleaseMutex();
             }
 
