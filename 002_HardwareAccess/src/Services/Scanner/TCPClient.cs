@@ -117,13 +117,13 @@ namespace HardwareAccess.Services.Scanner
             {
                 try
                 {
-                    var ipAddress = new IPEndPoint(IPAddress.Loopback, 7575);
+                    var endPoint = new IPEndPoint(IPAddress.Loopback, 7575);
                     serverConnectionSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    serverConnectionSocket.Connect(ipAddress);
-                    var buffer = new Packet(Packet.HeaderSize);
+                    serverConnectionSocket.Connect(endPoint);
+                    var packet = new Packet(Packet.HeaderSize);
                     // The first read is always a header, so the buffer is exactly HeaderSize
                     // bytes.
-                    serverConnectionSocket.BeginReceive(buffer.buffer, 0, Packet.HeaderSize, 0, ReadCallback, buffer);
+                    serverConnectionSocket.BeginReceive(packet.buffer, 0, Packet.HeaderSize, 0, ReadCallback, packet);
                     ConnectedEvent?.Invoke(this, EventArgs.Empty);
                     logger.LogDebug("Client Connected");
                 }
@@ -158,7 +158,7 @@ namespace HardwareAccess.Services.Scanner
         /// </summary>
         /// <param name="ar"></param>
         public void ReadCallback(IAsyncResult ar) {
-		    var buffer = (Packet)ar.AsyncState;
+		    var packet = (Packet)ar.AsyncState;
             // Reads arriving after shutDown has cleared or closed the socket are dropped without
             // calling EndReceive.
             if (serverConnectionSocket == null || !serverConnectionSocket.Connected) {
@@ -177,27 +177,27 @@ namespace HardwareAccess.Services.Scanner
 		    // A short read means the buffer is not full yet, so the next receive continues at
 		    // bufferPos for the remaining bytes; a packet is handled only when the buffer is
 		    // exactly full.
-		    if(len + buffer.bufferPos != buffer.buffer.Length) {
-			    buffer.bufferPos += len;
+		    if(len + packet.bufferPos != packet.buffer.Length) {
+			    packet.bufferPos += len;
                 if(serverConnectionSocket != null) {
-                    serverConnectionSocket.BeginReceive(buffer.buffer, buffer.bufferPos, buffer.buffer.Length - buffer.bufferPos, 0, ReadCallback, buffer);
+                    serverConnectionSocket.BeginReceive(packet.buffer, packet.bufferPos, packet.buffer.Length - packet.bufferPos, 0, ReadCallback, packet);
                 }
 		    }
-		    else if(buffer.type != PacketType.Unknown ) {
-                MessageReceivedEvent?.Invoke(this, new MessageReceivedEventArgs { MessageString = Encoding.UTF8.GetString(buffer.buffer) });
+		    else if(packet.type != PacketType.Unknown ) {
+                MessageReceivedEvent?.Invoke(this, new MessageReceivedEventArgs { MessageString = Encoding.UTF8.GetString(packet.buffer) });
 			    if(serverConnectionSocket != null) {
-                    var newBuffer = new Packet(Packet.HeaderSize);
-                    serverConnectionSocket.BeginReceive(newBuffer.buffer, 0, Packet.HeaderSize, 0, ReadCallback, newBuffer);
+                    var newPacket = new Packet(Packet.HeaderSize);
+                    serverConnectionSocket.BeginReceive(newPacket.buffer, 0, Packet.HeaderSize, 0, ReadCallback, newPacket);
 			    }
 		    }   else {
                 // Otherwise the filled buffer is a header: byte 0 is the type and bytes 1 to 4 are
                 // the payload length, in the machine's byte order as used by BitConverter.
                 var extractedSize = new byte[4];
 
-                extractedSize[0] = buffer.buffer[1];
-                extractedSize[1] = buffer.buffer[2];
-                extractedSize[2] = buffer.buffer[3];
-                extractedSize[3] = buffer.buffer[4];
+                extractedSize[0] = packet.buffer[1];
+                extractedSize[1] = packet.buffer[2];
+                extractedSize[2] = packet.buffer[3];
+                extractedSize[3] = packet.buffer[4];
                 var packetSize = BitConverter.ToInt32(extractedSize, 0);
                 // A negative length cannot size a buffer, so the connection is closed instead of
                 // reading on.
@@ -209,18 +209,18 @@ namespace HardwareAccess.Services.Scanner
                 // An empty payload has no bytes to receive: it is delivered at once and the next
                 // header is read.
                 if(packetSize == 0 && serverConnectionSocket != null) {
-                    if(Packet.getMessageType(buffer.buffer[0]) != PacketType.Unknown)
+                    if(Packet.getMessageType(packet.buffer[0]) != PacketType.Unknown)
                         MessageReceivedEvent?.Invoke(this, new MessageReceivedEventArgs { MessageString = string.Empty });
-                    var headerBuffer = new Packet(Packet.HeaderSize);
-                    serverConnectionSocket.BeginReceive(headerBuffer.buffer, 0, Packet.HeaderSize, 0, ReadCallback, headerBuffer);
+                    var headerPacket = new Packet(Packet.HeaderSize);
+                    serverConnectionSocket.BeginReceive(headerPacket.buffer, 0, Packet.HeaderSize, 0, ReadCallback, headerPacket);
                     return;
                 }
                 if(serverConnectionSocket != null) {
-                    var newBuffer = new Packet(packetSize);
+                    var newPacket = new Packet(packetSize);
                     // The payload buffer carries the type from the header, which is what routes it
                     // to the payload branch once it is full.
-                    newBuffer.type = Packet.getMessageType(buffer.buffer[0]);
-                    serverConnectionSocket.BeginReceive(newBuffer.buffer, 0, newBuffer.buffer.Length, 0, ReadCallback, newBuffer);
+                    newPacket.type = Packet.getMessageType(packet.buffer[0]);
+                    serverConnectionSocket.BeginReceive(newPacket.buffer, 0, newPacket.buffer.Length, 0, ReadCallback, newPacket);
 			    }
 		    }
 	    }
