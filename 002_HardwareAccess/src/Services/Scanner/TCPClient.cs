@@ -192,13 +192,7 @@ namespace HardwareAccess.Services.Scanner
 		    }   else {
                 // Otherwise the filled buffer is a header: byte 0 is the type and bytes 1 to 4 are
                 // the payload length, in the machine's byte order as used by BitConverter.
-                var extractedSize = new byte[4];
-
-                extractedSize[0] = packet.buffer[1];
-                extractedSize[1] = packet.buffer[2];
-                extractedSize[2] = packet.buffer[3];
-                extractedSize[3] = packet.buffer[4];
-                var packetSize = BitConverter.ToInt32(extractedSize, 0);
+                var packetSize = BitConverter.ToInt32(packet.buffer, 1);
                 // A negative length cannot size a buffer, so the connection is closed instead of
                 // reading on.
                 if(packetSize < 0) {
@@ -235,17 +229,17 @@ namespace HardwareAccess.Services.Scanner
             var data = Encoding.UTF8.GetBytes(message);
             // The length is the UTF-8 byte count, not the character count, so multi-byte
             // characters are sized correctly.
-            var sendData = new byte[data.Length + 5];
-            var extractedSize = BitConverter.GetBytes(data.Length);
+            var sendData = new byte[data.Length + Packet.HeaderSize];
+            var lengthBytes = BitConverter.GetBytes(data.Length);
             
             // Frame layout is one type byte and a 4-byte length, then the UTF-8 bytes; "hi" gives
             // 01 02 00 00 00 68 69 on a little-endian machine.
             sendData[0] = (int)PacketType.Message;
-            sendData[1] = extractedSize[0];
-            sendData[2] = extractedSize[1];
-            sendData[3] = extractedSize[2];
-            sendData[4] = extractedSize[3];
-            Buffer.BlockCopy(data, 0, sendData, 5, data.Length);
+            sendData[1] = lengthBytes[0];
+            sendData[2] = lengthBytes[1];
+            sendData[3] = lengthBytes[2];
+            sendData[4] = lengthBytes[3];
+            Buffer.BlockCopy(data, 0, sendData, Packet.HeaderSize, data.Length);
             serverConnectionSocket.Send(sendData);
         }
 
