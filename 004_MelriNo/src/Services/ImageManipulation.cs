@@ -134,15 +134,15 @@ namespace MelriNo.Services
                                         int yy = (j - 2 + y + h) % h;
                                         int idx = (yy * bmData.Stride) + (3 * xx);
 
-                                        blue += pixels[idx + 2] * filter[x, y];
+                                        red += pixels[idx + 2] * filter[x, y];
                                         green += pixels[idx + 1] * filter[x, y];
-                                        red += pixels[idx] * filter[x, y];
+                                        blue += pixels[idx] * filter[x, y];
                                     }
 
                                     int id = (j * bmData.Stride) + (3 * i);
-                                    var newRed = Math.Min(Math.Max((int)((factor * blue) + (bias * pixels[id + 2])), 0), 255);
+                                    var newRed = Math.Min(Math.Max((int)((factor * red) + (bias * pixels[id + 2])), 0), 255);
                                     var newGreen = Math.Min(Math.Max((int)((factor * green) + (bias * pixels[id + 1])), 0), 255);
-                                    var newBlue = Math.Min(Math.Max((int)((factor * red) + (bias * pixels[id])), 0), 255);                                    
+                                    var newBlue = Math.Min(Math.Max((int)((factor * blue) + (bias * pixels[id])), 0), 255);                                    
                                     result[i, j] = Color.FromArgb(newRed, newGreen, newBlue);
                                 }
                             }
