@@ -67,11 +67,9 @@ namespace MelriNo.Services
             return bmap;
         }
 
-        public static Bitmap DoubleSize(Bitmap original)
+        public static Bitmap QuadrupleSize(Bitmap original)
         {
-            Bitmap bmp2 = new Bitmap(original, new Size(original.Width * 4, original.Height * 4));
-
-            return bmp2;
+            return new Bitmap(original, new Size(original.Width * 4, original.Height * 4));
         }
 
         public static void ToGrayScale(Bitmap Bmp)
