@@ -21,15 +21,13 @@ namespace MelriNo.Services
             return bmap;
         }
 
-        public static Bitmap MedianFilter(Bitmap Image, int Size)
+        public static Bitmap MedianFilter(Bitmap bmp, int size)
         {
-            var bmp = Image;
-
             var bmap = new Bitmap(bmp.Width, bmp.Height);
             var g = Graphics.FromImage(bmap);
             g.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height), new Rectangle(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel);
             g.Dispose();
-            int offset = (Size / 2);
+            int offset = (size / 2);
             for (int x = 0; x < bmap.Width; x++)
             {
                 for (int y = 0; y < bmap.Height; y++)
