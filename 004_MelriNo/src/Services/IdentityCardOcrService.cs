@@ -109,8 +109,7 @@ namespace MelriNo.Services
         {
             try
             {
-                List<string> lines = new();
-                lines = processByOrientation(base64Image, true);
+                List<string> lines = processByOrientation(base64Image, true);
                 if (lines.Count >= 1)
                 {
                     if (lines.Count == 2)
@@ -134,11 +133,11 @@ namespace MelriNo.Services
                 }
                 throw new SoftwareOperationException("Could not read Identity Card information.");
             }
-            catch (SoftwareOperationException ex)
+            catch (SoftwareOperationException)
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw new SoftwareOperationException("Could not read Identity Card information.");
             }
@@ -197,10 +196,8 @@ namespace MelriNo.Services
             }
             if (cnpLine != null)
             {
-                string digits1;
-                string digits2;
-                digits1 = cnpLine.Substring(13, 6);
-                digits2 = cnpLine.Substring(29, 6);
+                string digits1 = cnpLine.Substring(13, 6);
+                string digits2 = cnpLine.Substring(29, 6);
                 for (int i = 0; i < digits1.Length; i++)
                 {
                     if (!char.IsNumber(digits1[i]))
