@@ -77,8 +77,7 @@ namespace MelriNo.Controllers
       {
         // The scan server is started before every scan request, not once at startup.
         Program.StartScanServer();
-        var scan = await _melviTec.ScanDocument(TokenSource.Token);
-        return scan;
+        return await _melviTec.ScanDocument(TokenSource.Token);
       });
 
     /// <summary>

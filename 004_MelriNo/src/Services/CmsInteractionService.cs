@@ -79,7 +79,7 @@ public class CmsInteractionService
         {
             response.EnsureSuccessStatusCode();
         }
-        catch (HttpRequestException e)
+        catch (HttpRequestException)
         {
             var responseBody = await response.Content.ReadAsStringAsync();
             throw new SoftwareOperationException($"Request to CMS failed with status {response.StatusCode}: {responseBody}");
@@ -93,9 +93,8 @@ public class CmsInteractionService
         var concatSnId = motherboardSN + processorID;
         var messageBytes = Encoding.ASCII.GetBytes(concatSnId);
         var hashValue = _sha256.ComputeHash(messageBytes);
-        var base64Hash = Convert.ToBase64String(hashValue);
 
-        return base64Hash;
+        return Convert.ToBase64String(hashValue);
     }
     
     public string EncryptToBase64(string plainText, string ?key = null, string? iv = null)
