@@ -74,17 +74,17 @@ class Program
 		builder.WebHost.ConfigureKestrel(serverOptions =>
 		{
 			// Sets the default certificate for every HTTPS endpoint Kestrel opens.
-			serverOptions.ConfigureHttpsDefaults(configureOptions: serverOptions =>
+			serverOptions.ConfigureHttpsDefaults(configureOptions: httpsOptions =>
 			{
-				serverOptions.ServerCertificate = certificate;
+				httpsOptions.ServerCertificate = certificate;
 			});
 		});
 
 
 		services.AddCors(options => options.AddPolicy(name: CorsPolicyName,
-			g =>
+			policy =>
 			{
-				g.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader();
+				policy.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader();
 			}));
 
 		services.AddHttpContextAccessor();
