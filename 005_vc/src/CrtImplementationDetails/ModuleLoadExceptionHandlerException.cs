@@ -86,7 +86,7 @@ internal class ModuleLoadExceptionHandlerException : ModuleLoadException
         base.GetObjectData(info, context);
         type = typeof(System.Exception);
         nestedException = NestedException;
-        info.AddValue("NestedException", (object)nestedException, type);
+        info.AddValue("NestedException", nestedException, type);
         {
             GC.KeepAlive(this);
         }

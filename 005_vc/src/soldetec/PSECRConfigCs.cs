@@ -21,7 +21,7 @@ namespace soldetec
         }
 
         unsafe public int getUuid() {
-            if (0 != (long)config)
+            if (null != config)
                 return config->getUuid();
             return 0;
         }
@@ -32,55 +32,55 @@ namespace soldetec
         /// </summary>
         unsafe public String getComName()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return new string(config->getComName());
             return null;
         }
 
         unsafe public int getDataBits()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return config->getDataBits();
             return 0;
         }
 
         unsafe public String getHost()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return new string(config->getHost());
             return null;
         }
 
         unsafe public int getMode() { 
-            if (0 != (long)config)
+            if (null != config)
                 return config->getMode();
             return 0;
         }
 
         unsafe public String getParity()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return new string(config->getParity());
             return null;
         }
 
         unsafe public int getPort()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return config->getPort();
             return 0;
         }
 
         unsafe public int getSpeed()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return config->getSpeed();
             return 0;
         }
 
         unsafe public int getStopBits()
         {
-            if (0 != (long)config)
+            if (null != config)
                 return config->getStopBits();
             return 0;
         }

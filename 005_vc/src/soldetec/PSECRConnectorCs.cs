@@ -12,7 +12,7 @@ namespace soldetec
 
         public unsafe int open()
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->open();
             return -1;
         }
@@ -23,7 +23,7 @@ namespace soldetec
         /// </summary>
         public unsafe void execute(TLVContainerCs request, TLVCallbackClientCs callback, int channelId, int timeout)
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 psEcrConnector->execute(request.getTlvContainer(),
                                             callback.getTlvCallbackClient(),
                                             channelId, timeout);
@@ -34,7 +34,7 @@ namespace soldetec
         /// </summary>
         public unsafe int execute(TLVContainerCs request, TLVContainerCs response, int channelId, int timeout)
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->execute(request.getTlvContainer(),
                                             response.getTlvContainer(),
                                             channelId, timeout);
@@ -43,7 +43,7 @@ namespace soldetec
 
         public unsafe int setTLVCallBack(TLVCallbackClientCs callback, int channelId)
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->setTLVCallBack(callback.getTlvCallbackClient(), channelId);
             return -1;
         }
@@ -54,14 +54,14 @@ namespace soldetec
         /// </summary>
         public unsafe int setTLVCallback(TLVCallbackServerCs callback, int channelId)
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->setTLVCallBack(callback.getTlvCallbackServer(), channelId);
             return -1;
         }
 
         public unsafe bool isConnected()
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->isConnected();
             return false;
         }
@@ -71,7 +71,7 @@ namespace soldetec
         /// </summary>
         public unsafe int close()
         {
-            if (0 != (long)psEcrConnector)
+            if (null != psEcrConnector)
                 return psEcrConnector->close();
             return 0;
         }

@@ -17,7 +17,7 @@ public unsafe partial class PosModuleCs
     private void Release()
     {
         PosModule* m_posModule = posModule;
-        if ((nint)m_posModule != (nint)0)
+        if (m_posModule != null)
         {
             posModule = null;
             soldetec.Module1.destroyPosModule(m_posModule);

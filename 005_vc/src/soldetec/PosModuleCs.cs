@@ -19,7 +19,7 @@ public unsafe partial class PosModuleCs : IDisposable
     {
         int result = default;
         result = ((-1));
-        if ((nint)posModule != (nint)0)
+        if (posModule != null)
         {
             result = soldetec.Module1.start(posModule, request.getTlvContainer(), responseCallback.getResponseCallback());
             {
@@ -38,7 +38,7 @@ public unsafe partial class PosModuleCs : IDisposable
     public void setDisconnectCallback(DisconnectCallbackCs disconnectCallback)
     {
         PosModule* m_posModule = posModule;
-        if ((nint)m_posModule != (nint)0)
+        if (m_posModule != null)
         {
             soldetec.Module1.setDisconnectCallback(m_posModule, disconnectCallback.getDisconnectCallback());
         }
@@ -52,7 +52,7 @@ public unsafe partial class PosModuleCs : IDisposable
     public void cancel()
     {
         PosModule* m_posModule = posModule;
-        if ((nint)m_posModule != (nint)0)
+        if (m_posModule != null)
         {
             soldetec.Module1.cancel(m_posModule);
         }

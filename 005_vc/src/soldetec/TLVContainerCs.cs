@@ -101,7 +101,7 @@ namespace soldetec
 
         public unsafe void add(UInt16 tag, Int64 value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, value);
         }
 
@@ -110,13 +110,13 @@ namespace soldetec
         /// </summary>
         public unsafe void add(UInt16 tag, UInt32 value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, (int)value);
         }
 
         public unsafe void add(UInt16 tag, Int32 value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, value);
         }
 
@@ -125,13 +125,13 @@ namespace soldetec
         /// </summary>
         public unsafe void add(UInt16 tag, UInt16 value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, (short)value);
         }
 
         public unsafe void add(UInt16 tag, Int16 value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, value);
         }
 
@@ -140,7 +140,7 @@ namespace soldetec
         /// </summary>
         public unsafe void add(UInt16 tag, byte value)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->add1(tag, (sbyte)value);
         }
 
@@ -149,7 +149,7 @@ namespace soldetec
         /// </summary>
         public unsafe void add(UInt16 tag, String value)
         {
-            if (0 != (long)this.tlvContainer && null != value)
+            if (null != this.tlvContainer && null != value)
             {
                 sbyte* text = Native.copy(value);
                 this.tlvContainer->add1(tag, text);
@@ -162,7 +162,7 @@ namespace soldetec
         /// </summary>
         public unsafe Int64 getLong(UInt16 tag, Int64 defaultValue = 0)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 return this.tlvContainer->getLong(tag, defaultValue);
             return defaultValue;
         }
@@ -172,7 +172,7 @@ namespace soldetec
         /// </summary>
         public unsafe String getString(UInt16 tag)
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
             {
                 sbyte* f = this.tlvContainer->getString(tag);
                 if (null != f)
@@ -184,7 +184,7 @@ namespace soldetec
 
         public unsafe void clear()
         {
-            if (0 != (long)this.tlvContainer)
+            if (null != this.tlvContainer)
                 this.tlvContainer->clear();
         }
 
@@ -208,7 +208,7 @@ namespace soldetec
         /// </summary>
         protected virtual unsafe void Dispose(bool disposing)
         {
-            if (disposing && 0 != (long)tlvContainer)
+            if (disposing && null != tlvContainer)
             {
                 tlvContainer->destruct();
                 free(tlvContainer);
