@@ -12,8 +12,7 @@ public unsafe partial class PingerCs : IDisposable
     /// </summary>
     public int setDisconnectCallBack(DisconnectCallbackCs callback)
     {
-        int result;
-        result = ((-1));
+        int result = -1;
         if (!(pinger == null))
         {
             result = soldetec.Module1.setDisconnectCallBack(pinger, callback.getDisconnectCallback());
@@ -35,8 +34,7 @@ public unsafe partial class PingerCs : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public bool checkPingTime()
     {
-        bool result = default;
-        result = (false);
+        bool result = false;
         // Reads the field once so that the null check and the call use the same pointer.
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
@@ -68,8 +66,7 @@ public unsafe partial class PingerCs : IDisposable
     /// </summary>
     public int getLastPingTime()
     {
-        int result;
-        result = ((-1));
+        int result = -1;
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
         {
@@ -101,8 +98,7 @@ public unsafe partial class PingerCs : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public bool getPingStatus()
     {
-        bool result = default;
-        result = (false);
+        bool result = false;
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
         {
@@ -123,8 +119,7 @@ public unsafe partial class PingerCs : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public bool getIsConnectedAny()
     {
-        bool result = default;
-        result = (false);
+        bool result = false;
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
         {
@@ -158,8 +153,7 @@ public unsafe partial class PingerCs : IDisposable
     /// </summary>
     public int getPingTimeout()
     {
-        int result;
-        result = ((-1));
+        int result = -1;
         Pinger* m_pinger = pinger;
         if (!(m_pinger == null))
         {

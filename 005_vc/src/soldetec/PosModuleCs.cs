@@ -17,8 +17,7 @@ public unsafe partial class PosModuleCs : IDisposable
     /// </summary>
     public int start(TLVContainerCs request, ResponseCallbackCs responseCallback)
     {
-        int result = default;
-        result = ((-1));
+        int result = -1;
         if (posModule != null)
         {
             result = soldetec.Module1.start(posModule, request.getTlvContainer(), responseCallback.getResponseCallback());

@@ -14,8 +14,7 @@ public unsafe class PreauthRequestCs : BaseRequestCs
     /// </summary>
     public long getAmount()
     {
-        long result = default;
-        result = (0);
+        long result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {
@@ -35,8 +34,7 @@ public unsafe class PreauthRequestCs : BaseRequestCs
     /// </summary>
     public uint getCurrency()
     {
-        uint result = default;
-        result = (0);
+        uint result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {

@@ -13,8 +13,7 @@ public unsafe class PreauthVoidRequestCs : BaseRequestCs
     /// </summary>
     public long getAmount()
     {
-        long result = default;
-        result = (0);
+        long result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {
@@ -34,8 +33,7 @@ public unsafe class PreauthVoidRequestCs : BaseRequestCs
     /// </summary>
     public uint getCurrency()
     {
-        uint result = default;
-        result = (0);
+        uint result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {

@@ -13,8 +13,7 @@ public unsafe class ReportRequestCs : BaseRequestCs
     /// </summary>
     public uint getCode()
     {
-        uint result = default;
-        result = (0);
+        uint result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {

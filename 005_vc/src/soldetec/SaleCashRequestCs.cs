@@ -15,8 +15,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     /// </summary>
     public long getAmount()
     {
-        long result = default;
-        result = (0);
+        long result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {
@@ -36,8 +35,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     /// </summary>
     public long getCashback()
     {
-        long result = default;
-        result = (0);
+        long result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {
@@ -57,8 +55,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     /// </summary>
     public uint getCurrency()
     {
-        uint result = default;
-        result = (0);
+        uint result = 0;
         BaseRequest* m_request = request;
         if (!(m_request == null))
         {

@@ -13,8 +13,7 @@ public unsafe class VoidResponseCs : BaseResponseCs
     /// </summary>
     public long getAmount()
     {
-        long result;
-        result = (0);
+        long result = 0;
         BaseResponse* m_response = response;
         if (!(m_response == null))
         {
