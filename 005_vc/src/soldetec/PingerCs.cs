@@ -13,7 +13,7 @@ public unsafe partial class PingerCs : IDisposable
     public int setDisconnectCallBack(DisconnectCallbackCs callback)
     {
         int result = -1;
-        if (!(pinger == null))
+        if (pinger != null)
         {
             result = soldetec.Module1.setDisconnectCallBack(pinger, callback.getDisconnectCallback());
             {
@@ -37,7 +37,7 @@ public unsafe partial class PingerCs : IDisposable
         bool result = false;
         // Reads the field once so that the null check and the call use the same pointer.
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             result = soldetec.Module1.checkPingTime(m_pinger);
             {
@@ -53,7 +53,7 @@ public unsafe partial class PingerCs : IDisposable
     public void updateLastPingTime(int time)
     {
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             soldetec.Module1.updateLastPingTime(m_pinger, time);
         }
@@ -68,7 +68,7 @@ public unsafe partial class PingerCs : IDisposable
     {
         int result = -1;
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             result = soldetec.Module1.getLastPingTime(m_pinger);
             {
@@ -84,7 +84,7 @@ public unsafe partial class PingerCs : IDisposable
     public void enablePing([MarshalAs(UnmanagedType.U1)] bool flag)
     {
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             soldetec.Module1.enablePing(m_pinger, flag);
         }
@@ -100,7 +100,7 @@ public unsafe partial class PingerCs : IDisposable
     {
         bool result = false;
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             result = soldetec.Module1.getPingStatus(m_pinger);
             {
@@ -121,7 +121,7 @@ public unsafe partial class PingerCs : IDisposable
     {
         bool result = false;
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             result = soldetec.Module1.getIsConnectedAny(m_pinger);
             {
@@ -140,7 +140,7 @@ public unsafe partial class PingerCs : IDisposable
     public void execute()
     {
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             soldetec.Module1.execute(m_pinger);
         }
@@ -155,7 +155,7 @@ public unsafe partial class PingerCs : IDisposable
     {
         int result = -1;
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             result = soldetec.Module1.getPingTimeout(m_pinger);
             {
@@ -174,7 +174,7 @@ public unsafe partial class PingerCs : IDisposable
     public void setPingTimeout(int timeout)
     {
         Pinger* m_pinger = pinger;
-        if (!(m_pinger == null))
+        if (m_pinger != null)
         {
             soldetec.Module1.setPingTimeout(m_pinger, timeout);
         }

@@ -16,7 +16,7 @@ public unsafe class PreauthRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getAmount((PreauthRequest*)m_request);
             {
@@ -36,7 +36,7 @@ public unsafe class PreauthRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((PreauthRequest*)m_request);
             {

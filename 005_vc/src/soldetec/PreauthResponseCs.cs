@@ -16,7 +16,7 @@ public unsafe class PreauthResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((PreauthResponse*)m_response);
             {
@@ -37,7 +37,7 @@ public unsafe class PreauthResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((PreauthResponse*)m_response);
             if (result != null)

@@ -15,7 +15,7 @@ public unsafe class PreauthVoidResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((PreauthVoidResponse*)m_response);
             {
@@ -36,7 +36,7 @@ public unsafe class PreauthVoidResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((PreauthVoidResponse*)m_response);
             if (result != null)

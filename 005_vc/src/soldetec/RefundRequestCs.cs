@@ -15,7 +15,7 @@ public unsafe class RefundRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getAmount((RefundRequest*)m_request);
             {
@@ -35,7 +35,7 @@ public unsafe class RefundRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((RefundRequest*)m_request);
             {

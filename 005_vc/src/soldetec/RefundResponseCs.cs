@@ -15,7 +15,7 @@ public unsafe class RefundResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((RefundResponse*)m_response);
             {
@@ -36,7 +36,7 @@ public unsafe class RefundResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((RefundResponse*)m_response);
             if (result != null)

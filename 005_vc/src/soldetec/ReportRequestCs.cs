@@ -15,7 +15,7 @@ public unsafe class ReportRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCode((ReportRequest*)m_request);
             {
@@ -36,7 +36,7 @@ public unsafe class ReportRequestCs : BaseRequestCs
     {
         sbyte* result = default;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getValue((ReportRequest*)m_request);
             if (result != null)

@@ -17,7 +17,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getAmount((SaleCashRequest*)m_request);
             {
@@ -37,7 +37,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCashback((SaleCashRequest*)m_request);
             {
@@ -57,7 +57,7 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((SaleCashRequest*)m_request);
             {

@@ -15,7 +15,7 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((SaleCashResponse*)m_response);
             {
@@ -35,7 +35,7 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getCashback((SaleCashResponse*)m_response);
             {
@@ -56,7 +56,7 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((SaleCashResponse*)m_response);
             if (result != null)

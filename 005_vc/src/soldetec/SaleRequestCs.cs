@@ -15,7 +15,7 @@ public unsafe class SaleRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getAmount((SaleRequest*)m_request);
             {
@@ -35,7 +35,7 @@ public unsafe class SaleRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((SaleRequest*)m_request);
             {

@@ -15,7 +15,7 @@ public unsafe class SaleResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((SaleResponse*)m_response);
             {
@@ -36,7 +36,7 @@ public unsafe class SaleResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((SaleResponse*)m_response);
             if (result != null)

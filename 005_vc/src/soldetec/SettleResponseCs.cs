@@ -15,7 +15,7 @@ public unsafe class SettleResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((SettleResponse*)m_response);
             if (result != null)

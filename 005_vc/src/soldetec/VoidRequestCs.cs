@@ -15,7 +15,7 @@ public unsafe class VoidRequestCs : BaseRequestCs
     {
         long result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getAmount((VoidRequest*)m_request);
             {
@@ -35,7 +35,7 @@ public unsafe class VoidRequestCs : BaseRequestCs
     {
         uint result = 0;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getCode((VoidRequest*)m_request);
             {
@@ -56,7 +56,7 @@ public unsafe class VoidRequestCs : BaseRequestCs
     {
         sbyte* result = default;
         BaseRequest* m_request = request;
-        if (!(m_request == null))
+        if (m_request != null)
         {
             result = soldetec.Module1.getValue((VoidRequest*)m_request);
             if (result != null)

@@ -15,7 +15,7 @@ public unsafe class VoidResponseCs : BaseResponseCs
     {
         long result = 0;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getAmount((VoidResponse*)m_response);
             {
@@ -36,7 +36,7 @@ public unsafe class VoidResponseCs : BaseResponseCs
     {
         sbyte* result = default;
         BaseResponse* m_response = response;
-        if (!(m_response == null))
+        if (m_response != null)
         {
             result = soldetec.Module1.getReceipt((VoidResponse*)m_response);
             if (result != null)
