@@ -16,16 +16,12 @@ public unsafe partial class PingerCs : IDisposable
         if (pinger != null)
         {
             result = soldetec.Module1.setDisconnectCallBack(pinger, callback.getDisconnectCallback());
-            {
-                // Keeps this wrapper reachable until the native call returns, so a finalizer
-                // cannot release the pinger while it is still in use.
-                GC.KeepAlive(this);
-            }
+            // Keeps this wrapper reachable until the native call returns, so a finalizer
+            // cannot release the pinger while it is still in use.
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -40,14 +36,10 @@ public unsafe partial class PingerCs : IDisposable
         if (m_pinger != null)
         {
             result = soldetec.Module1.checkPingTime(m_pinger);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     public void updateLastPingTime(int time)
@@ -57,9 +49,7 @@ public unsafe partial class PingerCs : IDisposable
         {
             soldetec.Module1.updateLastPingTime(m_pinger, time);
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Returns -1 when no pinger is held, so callers cannot tell this apart from a native -1.
@@ -71,14 +61,10 @@ public unsafe partial class PingerCs : IDisposable
         if (m_pinger != null)
         {
             result = soldetec.Module1.getLastPingTime(m_pinger);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     public void enablePing([MarshalAs(UnmanagedType.U1)] bool flag)
@@ -88,9 +74,7 @@ public unsafe partial class PingerCs : IDisposable
         {
             soldetec.Module1.enablePing(m_pinger, flag);
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Returns false when no pinger is held, the same as a native "not pinging" answer.
@@ -103,14 +87,10 @@ public unsafe partial class PingerCs : IDisposable
         if (m_pinger != null)
         {
             result = soldetec.Module1.getPingStatus(m_pinger);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -124,14 +104,10 @@ public unsafe partial class PingerCs : IDisposable
         if (m_pinger != null)
         {
             result = soldetec.Module1.getIsConnectedAny(m_pinger);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -144,9 +120,7 @@ public unsafe partial class PingerCs : IDisposable
         {
             soldetec.Module1.execute(m_pinger);
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Returns -1 when no pinger is held.
@@ -158,14 +132,10 @@ public unsafe partial class PingerCs : IDisposable
         if (m_pinger != null)
         {
             result = soldetec.Module1.getPingTimeout(m_pinger);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -178,9 +148,7 @@ public unsafe partial class PingerCs : IDisposable
         {
             soldetec.Module1.setPingTimeout(m_pinger, timeout);
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Releases native state only on explicit disposal; the finalizer path frees nothing here.

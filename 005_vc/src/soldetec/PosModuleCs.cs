@@ -21,14 +21,10 @@ public unsafe partial class PosModuleCs : IDisposable
         if (posModule != null)
         {
             result = soldetec.Module1.start(posModule, request.getTlvContainer(), responseCallback.getResponseCallback());
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -41,9 +37,7 @@ public unsafe partial class PosModuleCs : IDisposable
         {
             soldetec.Module1.setDisconnectCallback(m_posModule, disconnectCallback.getDisconnectCallback());
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Asks the native module to abort the running operation. It is a no-op when no module is held.
@@ -55,9 +49,7 @@ public unsafe partial class PosModuleCs : IDisposable
         {
             soldetec.Module1.cancel(m_posModule);
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
     }
     /// <summary>
     /// Both branches call Release, so finalization frees the native module just as Dispose does.

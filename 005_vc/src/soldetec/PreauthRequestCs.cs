@@ -19,14 +19,10 @@ public unsafe class PreauthRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getAmount((PreauthRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -39,14 +35,10 @@ public unsafe class PreauthRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((PreauthRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
 }

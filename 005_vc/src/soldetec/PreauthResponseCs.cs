@@ -19,14 +19,10 @@ public unsafe class PreauthResponseCs : BaseResponseCs
         if (m_response != null)
         {
             result = soldetec.Module1.getAmount((PreauthResponse*)m_response);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -42,9 +38,7 @@ public unsafe class PreauthResponseCs : BaseResponseCs
             result = soldetec.Module1.getReceipt((PreauthResponse*)m_response);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

@@ -18,14 +18,10 @@ public unsafe class PreauthVoidRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getAmount((PreauthVoidRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -38,14 +34,10 @@ public unsafe class PreauthVoidRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((PreauthVoidRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
 }

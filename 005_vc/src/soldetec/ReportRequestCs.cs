@@ -18,14 +18,10 @@ public unsafe class ReportRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCode((ReportRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -41,9 +37,7 @@ public unsafe class ReportRequestCs : BaseRequestCs
             result = soldetec.Module1.getValue((ReportRequest*)m_request);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

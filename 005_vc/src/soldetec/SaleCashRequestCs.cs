@@ -20,14 +20,10 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getAmount((SaleCashRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -40,14 +36,10 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCashback((SaleCashRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -60,14 +52,10 @@ public unsafe class SaleCashRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((SaleCashRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
 }

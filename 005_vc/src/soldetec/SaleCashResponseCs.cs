@@ -18,14 +18,10 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
         if (m_response != null)
         {
             result = soldetec.Module1.getAmount((SaleCashResponse*)m_response);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -38,14 +34,10 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
         if (m_response != null)
         {
             result = soldetec.Module1.getCashback((SaleCashResponse*)m_response);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -61,9 +53,7 @@ public unsafe class SaleCashResponseCs : BaseResponseCs
             result = soldetec.Module1.getReceipt((SaleCashResponse*)m_response);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

@@ -18,14 +18,10 @@ public unsafe class SaleRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getAmount((SaleRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -38,14 +34,10 @@ public unsafe class SaleRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCurrency((SaleRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
 }

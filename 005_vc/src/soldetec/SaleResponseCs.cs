@@ -18,14 +18,10 @@ public unsafe class SaleResponseCs : BaseResponseCs
         if (m_response != null)
         {
             result = soldetec.Module1.getAmount((SaleResponse*)m_response);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -41,9 +37,7 @@ public unsafe class SaleResponseCs : BaseResponseCs
             result = soldetec.Module1.getReceipt((SaleResponse*)m_response);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

@@ -20,9 +20,7 @@ public unsafe class SettleResponseCs : BaseResponseCs
             result = soldetec.Module1.getReceipt((SettleResponse*)m_response);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

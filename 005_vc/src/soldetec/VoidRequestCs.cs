@@ -18,14 +18,10 @@ public unsafe class VoidRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getAmount((VoidRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -38,14 +34,10 @@ public unsafe class VoidRequestCs : BaseRequestCs
         if (m_request != null)
         {
             result = soldetec.Module1.getCode((VoidRequest*)m_request);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -61,9 +53,7 @@ public unsafe class VoidRequestCs : BaseRequestCs
             result = soldetec.Module1.getValue((VoidRequest*)m_request);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }

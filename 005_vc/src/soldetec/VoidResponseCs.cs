@@ -18,14 +18,10 @@ public unsafe class VoidResponseCs : BaseResponseCs
         if (m_response != null)
         {
             result = soldetec.Module1.getAmount((VoidResponse*)m_response);
-            {
-                GC.KeepAlive(this);
-            }
+            GC.KeepAlive(this);
             return result;
         }
-        {
-            GC.KeepAlive(this);
-        }
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -41,9 +37,7 @@ public unsafe class VoidResponseCs : BaseResponseCs
             result = soldetec.Module1.getReceipt((VoidResponse*)m_response);
             if (result != null)
             {
-                {
-                    GC.KeepAlive(this);
-                }
+                GC.KeepAlive(this);
                 return new string(result);
             }
         }
