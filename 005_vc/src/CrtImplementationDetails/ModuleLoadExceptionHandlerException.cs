@@ -25,14 +25,8 @@ internal class ModuleLoadExceptionHandlerException : ModuleLoadException
     /// </summary>
     protected ModuleLoadExceptionHandlerException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
     {
-        string name;
-        System.Type type;
-        type = typeof(System.Exception);
-        name = "NestedException";
-        NestedException = (System.Exception)info.GetValue(name, type);
-        {
-            GC.KeepAlive(this);
-        }
+        NestedException = (System.Exception)info.GetValue("NestedException", typeof(System.Exception));
+        GC.KeepAlive(this);
     }
     public ModuleLoadExceptionHandlerException(string message, System.Exception innerException, System.Exception nestedException) : base(message, innerException)
     {
@@ -55,23 +49,11 @@ internal class ModuleLoadExceptionHandlerException : ModuleLoadException
     /// </summary>
     public override string ToString()
     {
-        object[] array;
-        string innerText;
-        string nestedText;
-        string result;
-        innerText = ((InnerException == null) ? string.Empty : InnerException.ToString());
-        nestedText = ((NestedException == null) ? string.Empty : NestedException.ToString());
-        array = new object[4];
-        System.Type type = GetType();
-        array[0] = type;
-        object messageText = ((Message == null) ? string.Empty : Message);
-        array[1] = messageText;
-        array[2] = ((innerText == null) ? string.Empty : innerText);
-        array[3] = ((nestedText == null) ? string.Empty : nestedText);
-        result = string.Format(formatString, array);
-        {
-            GC.KeepAlive(this);
-        }
+        string innerText = ((InnerException == null) ? string.Empty : InnerException.ToString());
+        string nestedText = ((NestedException == null) ? string.Empty : NestedException.ToString());
+        string result = string.Format(formatString, GetType(), (Message == null) ? string.Empty : Message,
+            (innerText == null) ? string.Empty : innerText, (nestedText == null) ? string.Empty : nestedText);
+        GC.KeepAlive(this);
         return result;
     }
     /// <summary>
@@ -81,15 +63,9 @@ internal class ModuleLoadExceptionHandlerException : ModuleLoadException
     [SecurityCritical]
     public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
     {
-        System.Exception nestedException;
-        System.Type type;
         base.GetObjectData(info, context);
-        type = typeof(System.Exception);
-        nestedException = NestedException;
-        info.AddValue("NestedException", nestedException, type);
-        {
-            GC.KeepAlive(this);
-        }
+        info.AddValue("NestedException", NestedException, typeof(System.Exception));
+        GC.KeepAlive(this);
     }
 }
 }

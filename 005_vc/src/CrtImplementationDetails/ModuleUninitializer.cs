@@ -23,8 +23,7 @@ internal class ModuleUninitializer : Stack
     [SecuritySafeCritical]
     internal void AddHandler(EventHandler handler)
     {
-        bool lockTaken;
-        lockTaken = false;
+        bool lockTaken = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -56,8 +55,7 @@ internal class ModuleUninitializer : Stack
     [SecuritySafeCritical]
     private ModuleUninitializer()
     {
-        EventHandler handler;
-        handler = new EventHandler(SingletonDomainUnload);
+        EventHandler handler = new EventHandler(SingletonDomainUnload);
         // One handler is hooked to both events, so the whole stack runs on whichever fires.
         AppDomain.CurrentDomain.DomainUnload += handler;
         AppDomain.CurrentDomain.ProcessExit += handler;
@@ -70,9 +68,8 @@ internal class ModuleUninitializer : Stack
     [PrePrepareMethod]
     private void SingletonDomainUnload(object source, EventArgs arguments)
     {
-        bool lockTaken;
+        bool lockTaken = false;
         IEnumerator enumerator;
-        lockTaken = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
