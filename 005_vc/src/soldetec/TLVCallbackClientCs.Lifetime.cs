@@ -10,17 +10,17 @@ namespace soldetec
         /// </summary>
         unsafe protected TLVCallbackClientCs()
         {
-            tlvCallbackclient = (TLVCallbackClient*)Native.@new((uint)sizeof(TLVCallbackClient));
-            tlvCallbackclient->construct(this);
+            tlvCallbackClient = (TLVCallbackClient*)Native.@new((uint)sizeof(TLVCallbackClient));
+            tlvCallbackClient->construct(this);
         }
 
         unsafe private void release()
         {
-            if (null != tlvCallbackclient)
+            if (null != tlvCallbackClient)
             {
-                tlvCallbackclient->destruct();
-                Native.delete(tlvCallbackclient, (uint)sizeof(TLVCallbackClient));
-                tlvCallbackclient = null;
+                tlvCallbackClient->destruct();
+                Native.delete(tlvCallbackClient, (uint)sizeof(TLVCallbackClient));
+                tlvCallbackClient = null;
             }
         }
     }

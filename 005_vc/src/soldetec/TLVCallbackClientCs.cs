@@ -8,16 +8,16 @@ namespace soldetec
         /// <summary>
         /// Native-side handle. Callbacks are dropped once it is null.
         /// </summary>
-        unsafe private TLVCallbackClient* tlvCallbackclient;
+        unsafe private TLVCallbackClient* tlvCallbackClient;
 
         unsafe internal TLVCallbackClient* getTlvCallbackClient()
         {
-            return tlvCallbackclient;
+            return tlvCallbackClient;
         }
 
         unsafe internal void callOnError(int errCode)
         {
-            if (null != tlvCallbackclient)
+            if (null != tlvCallbackClient)
                 onError(errCode);
         }
 
@@ -27,7 +27,7 @@ namespace soldetec
         /// </summary>
         unsafe internal void callOnResponse(TLVContainer* response, int channelId)
         {
-            if (null != tlvCallbackclient)
+            if (null != tlvCallbackClient)
                 onResponse(new TLVContainerCs(response), channelId);
         }
 
