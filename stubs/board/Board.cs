@@ -143,6 +143,11 @@ public class Board : IDisposable
             catch (Exception) when (!_running)
             {
             }
+            catch (Exception e) when (e is IOException or InvalidOperationException)
+            {
+                // The pty pair closed under the board: it is unplugged and answers no more.
+                return;
+            }
         }
     }
 
