@@ -95,21 +95,21 @@ namespace MelriNo.Controllers
         // Both branches currently run the same OCR and return the same result shape.
         if (_settings.IsDevelopment == true)
         {
-          var ocrService = new IdentityCardOcrService(_appPaths);
-          var identityData = ocrService.RunOcrOnBase64Image(base64File);
+          var developmentOcrService = new IdentityCardOcrService(_appPaths);
+          var developmentIdentityData = developmentOcrService.RunOcrOnBase64Image(base64File);
           return new ScanAndReadResult<IdentityCardData>
           {
             FileScan = fileScan,
-            ReadInformation = identityData
+            ReadInformation = developmentIdentityData
           };
         }
 
-        var ocrService2 = new IdentityCardOcrService(_appPaths);
-        var identityData2 = ocrService2.RunOcrOnBase64Image(base64File);
+        var ocrService = new IdentityCardOcrService(_appPaths);
+        var identityData = ocrService.RunOcrOnBase64Image(base64File);
         return new ScanAndReadResult<IdentityCardData>
         {
           FileScan = fileScan,
-          ReadInformation = identityData2
+          ReadInformation = identityData
         };
       });
 
