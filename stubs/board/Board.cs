@@ -140,12 +140,9 @@ public class Board : IDisposable
             catch (TimeoutException)
             {
             }
-            catch (Exception) when (!_running)
+            catch (Exception e) when (!_running || e is IOException or InvalidOperationException)
             {
-            }
-            catch (Exception e) when (e is IOException or InvalidOperationException)
-            {
-                // The pty pair closed under the board: it is unplugged and answers no more.
+                // Disposed, or the pty pair closed under the board: it is unplugged and answers no more.
                 return;
             }
         }
